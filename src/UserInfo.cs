@@ -31,6 +31,14 @@ namespace DraraDor
             }
         }
 
+        public int MinFingers
+        {
+            get
+            {
+                return minFingers;
+            }
+        }
+
         public List<User> UserList
         {
             get

@@ -1,9 +1,0 @@
-using System.Windows.Forms;
-
-using DPUruNet;
-using DPCtlUruNet;
-
-namespace DraraDor
-{
-    public delegate void OnChangeHandler();
-}
