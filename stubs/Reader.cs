@@ -105,10 +105,10 @@ namespace DPUruNet
         public Constants.ResultCode GetStatus() { return Constants.ResultCode.DP_SUCCESS; }
         public void Dispose() { }
 
-        /*
+        /***************
          * Capture
          * Returns the next file of the reader's folder read as an ANSI/INCITS 381 record; a failure when none is left.
-         */
+         ***************/
         public DataResult<Fid> Capture()
         {
             string[] files = Directory.GetFiles(m_strFolder).OrderBy(f => f, StringComparer.Ordinal).ToArray();

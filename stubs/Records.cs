@@ -56,10 +56,11 @@ namespace DPUruNet
         public static DataResult<Fid> ImportFid(byte[] bytes, Constants.Formats.Fid format)
         {
             DataResult<Fid> result = new DataResult<Fid> { ResultCode = Constants.ResultCode.DP_FAILURE };
-            if (bytes == null || bytes.Length < 36 || !bytes.Take(8).SequenceEqual("FIR\0010\0".Select(c => (byte)c))
-                || bytes[32] != 8 || bytes[33] != 0 || Number(bytes, 8, 6) > bytes.Length)
+            if (!Starts(bytes, "FIR\0010\0", 36) || bytes[32] != 8 || bytes[33] != 0)
                 return result;
             long length = Number(bytes, 8, 6);
+            if (length > bytes.Length)
+                return result;
             Fid fid = new Fid();
             int offset = 36;
             for (int view = 0; view < bytes[22]; view++)
@@ -87,7 +88,7 @@ namespace DPUruNet
          ***************/
         internal static List<int[]> Minutiae(byte[] bytes)
         {
-            if (bytes == null || bytes.Length < 26 || !bytes.Take(8).SequenceEqual("FMR\0 20\0".Select(c => (byte)c)))
+            if (!Starts(bytes, "FMR\0 20\0", 26))
                 return null;
             long length = Number(bytes, 8, 2);
             if (length < 26 || length > bytes.Length)
@@ -104,6 +105,12 @@ namespace DPUruNet
                 offset += 2 + (int)Number(bytes, offset, 2);
             }
             return offset <= length ? minutiae : null;
+        }
+
+        // Whether bytes hold at least a header of headerLength that starts with magic
+        static bool Starts(byte[] bytes, string magic, int headerLength)
+        {
+            return bytes != null && bytes.Length >= headerLength && bytes.Take(magic.Length).SequenceEqual(magic.Select(c => (byte)c));
         }
 
         internal static long Number(byte[] bytes, int offset, int count)
