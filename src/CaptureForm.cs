@@ -37,7 +37,7 @@ namespace DraraDor
             m_objWorker.ProgressChanged += (s, e) => m_lblPrompt.Text = (string)e.UserState;
             m_objWorker.RunWorkerCompleted += (s, e) =>
             {
-                if (!m_objWorker.CancellationPending)
+                if (DialogResult != DialogResult.Cancel)
                     Done(e.Error == null ? null : e.Error.Message);
             };
         }
@@ -63,6 +63,12 @@ namespace DraraDor
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             m_objWorker.CancelAsync();
+            if (m_objWorker.IsBusy)
+            {
+                // Cancelled while capturing: Done will not run, so stop the capture and release the reader here
+                _sender.CurrentReader.CancelCapture();
+                _sender.CurrentReader.Dispose();
+            }
             base.OnFormClosing(e);
         }
 

@@ -226,7 +226,7 @@ namespace DraraDor
         ************************************/
         public bool SelectReader(string readerID)
         {
-            bool success = true;
+            bool success = false;
             try
             {
                 var readers = ReaderCollection.GetReaders();
@@ -235,6 +235,7 @@ namespace DraraDor
                     if (reader.Description.SerialNumber == readerID)
                     {
                         CurrentReader = reader;
+                        success = true;
                         break;
                     }
                 }
@@ -484,7 +485,8 @@ namespace DraraDor
                 {
                     currentReader.Dispose();
                 }
-                CurrentReader = ReaderCollection.GetReaders()[0];
+                ReaderCollection readers = ReaderCollection.GetReaders();
+                CurrentReader = readers.Count > 0 ? readers[0] : null;
                 if (CurrentReader == null)
                 {
                     m_strLastError = "Error - No readers connected.";

@@ -55,7 +55,7 @@ namespace DraraDor
             {
                 if (FingerImages == null)
                     FingerImages = new Dictionary<int, Fid>();
-                FingerImages.Add(fingerLoc, fingerImageData);
+                FingerImages[fingerLoc] = fingerImageData;
             }
             return true;
         }

@@ -68,7 +68,8 @@ namespace DraraDor
         #region Delegates
         public void Update()
         {
-            h();
+            if (h != null)
+                h();
         }
         OnChangeHandler h;
         public event OnChangeHandler OnChange

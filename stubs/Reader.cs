@@ -2,12 +2,14 @@
  * Stand-in for DigitalPersona's DPUruNet (the U.are.U .NET SDK), which no registry serves.
  * A reader is a folder under the folder named by the environment variable URU_READERS; the folder's
  * name is its serial number, and its files, in name order, are the captures it returns (ANSI/INCITS 381).
+ * A capture waits for the folder's next file, as a reader waits for a finger.
  */
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 
 namespace DPUruNet
 {
@@ -38,7 +40,7 @@ namespace DPUruNet
 
     /*
      * ReaderCollection
-     * One Reader for each subfolder of URU_READERS, in name order. Past its end the indexer gives null.
+     * One Reader for each subfolder of URU_READERS, in name order.
      */
     public class ReaderCollection : IEnumerable<Reader>
     {
@@ -54,10 +56,8 @@ namespace DPUruNet
             return readers;
         }
 
-        public Reader this[int index]
-        {
-            get { return index < m_lstReaders.Count ? m_lstReaders[index] : null; }
-        }
+        public int Count { get { return m_lstReaders.Count; } }
+        public Reader this[int index] { get { return m_lstReaders[index]; } }
 
         public IEnumerator<Reader> GetEnumerator() { return m_lstReaders.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
@@ -65,8 +65,8 @@ namespace DPUruNet
 
     /*
      * Reader
-     * A working area-scan optical reader that is ready and can calibrate. Capture returns the next file
-     * of its folder; the Reader keeps its place.
+     * A working area-scan optical reader that is ready and can calibrate. Open takes it until Dispose, busy
+     * meanwhile. Capture returns the next file of its folder; the Reader keeps its place.
      */
     public class Reader : IDisposable
     {
@@ -89,6 +89,9 @@ namespace DPUruNet
 
         string m_strFolder;
         int m_intNextCapture;
+        bool m_blnOpen;
+        volatile bool m_blnCancel;
+        object m_objCapture = new object(); // held while a capture waits
 
         public ReaderDescription Description;
         public ReaderCapabilities Capabilities = new ReaderCapabilities();
@@ -100,21 +103,44 @@ namespace DPUruNet
             Description = new ReaderDescription { SerialNumber = Path.GetFileName(folder), Name = "Stand-in reader " + Path.GetFileName(folder) };
         }
 
-        public Constants.ResultCode Open(Constants.CapturePriority priority) { return Constants.ResultCode.DP_SUCCESS; }
+        public Constants.ResultCode Open(Constants.CapturePriority priority)
+        {
+            if (m_blnOpen)
+                return Constants.ResultCode.DP_DEVICE_BUSY;
+            m_blnOpen = true;
+            m_blnCancel = false;
+            return Constants.ResultCode.DP_SUCCESS;
+        }
         public Constants.ResultCode Calibrate() { return Constants.ResultCode.DP_SUCCESS; }
         public Constants.ResultCode GetStatus() { return Constants.ResultCode.DP_SUCCESS; }
-        public void Dispose() { }
+        public void Dispose() { m_blnOpen = false; }
+
+        // Stops a waiting capture, and any later one until the reader is opened again; returns once it has stopped
+        public void CancelCapture()
+        {
+            m_blnCancel = true;
+            lock (m_objCapture) { }
+        }
 
         /***************
          * Capture
-         * Returns the next file of the reader's folder read as an ANSI/INCITS 381 record; a failure when none is left.
+         * Waits for the next file of the reader's folder and returns it read as an ANSI/INCITS 381 record;
+         * a failure when it is no such record or the capture is cancelled.
          ***************/
         public DataResult<Fid> Capture()
         {
-            string[] files = Directory.GetFiles(m_strFolder).OrderBy(f => f, StringComparer.Ordinal).ToArray();
-            if (m_intNextCapture >= files.Length)
-                return new DataResult<Fid> { ResultCode = Constants.ResultCode.DP_FAILURE };
-            return Importer.ImportFid(File.ReadAllBytes(files[m_intNextCapture++]), Constants.Formats.Fid.ANSI);
+            lock (m_objCapture)
+            {
+                string[] files;
+                while ((files = Directory.GetFiles(m_strFolder)).Length <= m_intNextCapture)
+                {
+                    if (m_blnCancel)
+                        return new DataResult<Fid> { ResultCode = Constants.ResultCode.DP_FAILURE };
+                    Thread.Sleep(50);
+                }
+                Array.Sort(files, StringComparer.Ordinal);
+                return Importer.ImportFid(File.ReadAllBytes(files[m_intNextCapture++]), Constants.Formats.Fid.ANSI);
+            }
         }
     }
 }

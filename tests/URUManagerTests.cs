@@ -2,6 +2,8 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
+using DPUruNet;
 using DraraDor;
 using Xunit;
 
@@ -50,6 +52,14 @@ public class URUManagerTests
         return ms;
     }
 
+    // Presses the open dialog's Cancel button once the dialog waits for a finger
+    static void PressCancelSoon()
+    {
+        Timer timer = new Timer { Interval = 500 };
+        timer.Tick += (s, e) => { timer.Stop(); ((Button)Application.OpenForms[0].CancelButton).PerformClick(); };
+        timer.Start();
+    }
+
     static MemoryStream Stream(byte[] bytes)
     {
         MemoryStream ms = new MemoryStream();
@@ -67,6 +77,8 @@ public class URUManagerTests
         Assert.Equal("A1\nB2\n", manager.ListReaders());
         Assert.Equal("A1", manager.GetReaderProperty("", "id"));
         Assert.True(manager.SelectReader("B2"));
+        Assert.Equal("B2", manager.GetReaderProperty("", "id"));
+        Assert.False(manager.SelectReader("C3"));
         Assert.Equal("B2", manager.GetReaderProperty("", "id"));
 
         Environment.SetEnvironmentVariable("URU_READERS", null);
@@ -170,7 +182,7 @@ public class URUManagerTests
     [Fact]
     public unsafe void EnrollsNewFingersOnly()
     {
-        UseReader("R1", Fir(1), Fir(2), Fir(1), Fir(3), Fir(4));
+        string root = UseReader("R1", Fir(1), Fir(2), Fir(1), Fir(3), Fir(4), new byte[] { 1, 2, 3 });
         URUManager manager = new URUManager(10, 10, 2);
         Assert.Equal(0, manager.Enroll("ann"));
         Assert.Equal(2, manager.UserPrintCount("ann"));
@@ -187,12 +199,20 @@ public class URUManagerTests
         Assert.Equal(-9006, manager.Enroll("dave"));
         Assert.StartsWith("Error - Capture failed", manager.GetLastErrorString());
         Assert.Equal("!!ERROR!!", manager.FingerPositionsForUser("dave"));
+
+        // Cancelled while waiting for a finger: the reader is released for the next enrollment
+        PressCancelSoon();
+        Assert.Equal(-9014, manager.Enroll("erin"));
+        File.WriteAllBytes(Path.Combine(root, "R1", "6.fir"), Fir(5));
+        File.WriteAllBytes(Path.Combine(root, "R1", "7.fir"), Fir(6));
+        Assert.Equal(0, manager.Enroll("erin"));
+        Assert.Equal("1 2", manager.FingerPositionsForUser("erin"));
     }
 
     [Fact]
     public void IdentifiesEnrolledUsers()
     {
-        UseReader("R1", Fir(1), Fir(2), Fir(2), Fir(3), Fir(1), Fir(2));
+        UseReader("R1", Fir(1), Fir(2), Fir(2), Fir(3), Fir(1), Fir(2), new byte[] { 1, 2, 3 });
         URUManager manager = new URUManager(10, 10, 1);
         manager.Enroll("ann");
         manager.Enroll("bob");
@@ -204,5 +224,16 @@ public class URUManagerTests
         Assert.Equal(-9003, manager.GetLastError());
         manager.Identify(1);
         Assert.Equal(-9006, manager.GetLastError());
+    }
+
+    [Fact]
+    public void UserDataReplacesImagesAndUpdatesWithoutHandlers()
+    {
+        User user = new User("ann", null);
+        Fid second = new Fid();
+        user.AddFingerToUser(0, new Fmd(), new Fid());
+        user.AddFingerToUser(0, new Fmd(), second);
+        Assert.Same(second, user.GetFidForFinger(0));
+        new UserInfo(10, 10, 1).Update();
     }
 }
