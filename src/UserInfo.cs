@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using DPUruNet;
 using System.Windows.Forms;
 namespace DraraDor
@@ -68,35 +67,10 @@ namespace DraraDor
         #region Delegates
         public void Update()
         {
-            if (h != null)
-                h();
+            if (OnChange != null)
+                OnChange();
         }
-        OnChangeHandler h;
-        public event OnChangeHandler OnChange
-        {
-            add
-            {
-                OnChangeHandler oldHandler;
-                OnChangeHandler currentHandler = h;
-                do
-                {
-                    oldHandler = currentHandler;
-                    OnChangeHandler newHandler = (OnChangeHandler)Delegate.Combine(oldHandler, value);
-                    currentHandler = Interlocked.CompareExchange(ref h, newHandler, oldHandler);
-                } while (currentHandler != oldHandler);
-            }
-            remove
-            {
-                OnChangeHandler oldHandler;
-                OnChangeHandler currentHandler = h;
-                do
-                {
-                    oldHandler = currentHandler;
-                    OnChangeHandler newHandler = (OnChangeHandler)Delegate.Remove(oldHandler, value);
-                    currentHandler = Interlocked.CompareExchange(ref h, newHandler, oldHandler);
-                } while (currentHandler != oldHandler);
-            }
-        }
+        public event OnChangeHandler OnChange;
         #endregion
 
         #region CRUD User data
