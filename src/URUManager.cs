@@ -284,7 +284,7 @@ namespace DraraDor
                 {
                     m_strLastError = "Could not gather properties. Verify the reader is properly configured.";
                     m_intLastError = -9005;
-                    return "!!ERROR!!"; ;
+                    return "!!ERROR!!";
                 }
 
                 reader.Open(Constants.CapturePriority.DP_PRIORITY_COOPERATIVE);
@@ -550,12 +550,12 @@ namespace DraraDor
 
                 User usr = userInfo.GetUserForID(userID);
                 int fingerCount = usr.GetCountOfFingers();
-                int scale;
+                int position;
 
                 for (int counter = 0; counter < fingerCount; counter++)
                 {
-                    scale = usr.FingerPositionAt(counter) + 1;
-                    sb.Append(scale.ToString("g", CultureInfo.InvariantCulture));
+                    position = usr.FingerPositionAt(counter) + 1;
+                    sb.Append(position.ToString("g", CultureInfo.InvariantCulture));
                     sb.Append(" ");
                 }
                 if (fingerCount > 0)
@@ -976,7 +976,7 @@ namespace DraraDor
         */
         public unsafe byte[] GetFingerprintImageForUser(string userName, int fingerPos, int* imgHeight, int* imgWidth)
         {
-            byte[] strOut = null;
+            byte[] bmpOut = null;
 
             try
             {
@@ -984,14 +984,14 @@ namespace DraraDor
                 {
                     m_intLastError = -9000;// Id not registered -> 9000
                     m_strLastError = "User is not registered. Upload the user template to the dll, or enroll the user.";
-                    return strOut;
+                    return bmpOut;
                 }
                 User user = userInfo.GetUserForID(userName);
                 if (user.GetCountOfFingerImages() == 0)
                 {
                     m_intLastError = -9000; // Fingerprint image not captured -> 9000
                     m_strLastError = "User does not have any fingerprint images stored.";
-                    return strOut;
+                    return bmpOut;
                 }
                 Fid usrFid = user.GetFidForFinger(fingerPos - 1);
                 if (usrFid != null)
@@ -999,7 +999,7 @@ namespace DraraDor
                     MemoryStream ms = new System.IO.MemoryStream();
                     Bitmap bm = CreateBitmap(usrFid.Views[0].RawImage, usrFid.Views[0].Width, usrFid.Views[0].Height);
                     bm.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
-                    strOut = ms.ToArray();
+                    bmpOut = ms.ToArray();
                     *imgHeight = usrFid.Views[0].Height;
                     *imgWidth = usrFid.Views[0].Width;
                 }
@@ -1018,7 +1018,7 @@ namespace DraraDor
                 handleException(ex);
             }
 
-            return strOut;
+            return bmpOut;
         }
         #endregion
 

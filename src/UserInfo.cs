@@ -130,8 +130,8 @@ namespace DraraDor
             return result;
         }
         /***************
-        Update
-         * Params: uInfo
+        UpdateUser
+         * Params: usr
            This function updates a user object to the current array if it hasn't already been handled by the events
            Will replace original if it exists
          ***************/
